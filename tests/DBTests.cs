@@ -50,8 +50,9 @@ namespace ValvoVex.DataBase.Tests {
         public void Tables() {
             var db = new DB(dir, File1, false, true);
             db.CreateTable("t", "id INTEGER PRIMARY KEY, name TEXT, price REAL");
-            Assert.Equal(new[] { "id", "name", "price" }, db.getTableColumnNameAndType("t").Keys);
-            Assert.Equal(new[] { "INTEGER", "TEXT", "REAL" }, db.getTableColumnNameAndType("t").Values);
+            var columns = db.getTableColumnNameAndType("t");
+            Assert.Equal(new[] { "id", "name", "price" }, columns.Keys);
+            Assert.Equal(new[] { "INTEGER", "TEXT", "REAL" }, columns.Values);
 
             db.DropTableIFExists("t");
             Assert.Equal(0, db.ExecuteScalarInt("count(*)", "sqlite_master WHERE name = 't'"));
