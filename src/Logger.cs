@@ -15,6 +15,7 @@ namespace ValvoVex.DataBase {
         private static Logger log;
         private XmlElement lastElement;
         private readonly Object Locker = new Object();
+        private static readonly Object InstanceLocker = new Object();
 
         private Logger() {
             if (File.Exists(PATH + FILE))
@@ -28,8 +29,10 @@ namespace ValvoVex.DataBase {
         private XmlDocument _doc = new XmlDocument();
         
         public static Logger GetInstance() {
-            if (log == null)
-                log = new Logger();
+            lock (InstanceLocker) {
+                if (log == null)
+                    log = new Logger();
+            }
 
             return log;
         }
@@ -50,7 +53,7 @@ namespace ValvoVex.DataBase {
         public void LogState(string state, string stmt) {
             lock (Locker) {
                 if (lastElement != null) {
-                    lastElement.AppendChild(_doc.CreateElement("State")).InnerText = stmt;
+                    lastElement.AppendChild(_doc.CreateElement(state)).InnerText = stmt;
                     _doc.Save(PATH + FILE);
                 } else
                     Log(state, stmt, null);
