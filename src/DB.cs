@@ -148,10 +148,12 @@ namespace ValvoVex.DataBase {
                     connection.Open();
                     connection.ChangePassword("");
                     connection.Close();
+                    Password = "";
                     // no error
                     return 2;
                 }
             } catch (Exception e) {
+                connection.Close();
                 LogException(e);
             }
             return -1;
@@ -255,6 +257,7 @@ namespace ValvoVex.DataBase {
                     }
                 }
             } catch (Exception e) {
+                Thread.CurrentThread.CurrentCulture = oldCulture;
                 LogException(e);
             }
             return String.Empty;
@@ -333,6 +336,7 @@ namespace ValvoVex.DataBase {
                     }
                 }
             } catch (Exception e) {
+                Thread.CurrentThread.CurrentCulture = oldCulture;
                 LogException(e);
             }
             return String.Empty;
@@ -360,6 +364,7 @@ namespace ValvoVex.DataBase {
                     }
                 }
             } catch (Exception e) {
+                Thread.CurrentThread.CurrentCulture = oldCulture;
                 LogException(e);
             }
             return String.Empty;
@@ -381,13 +386,14 @@ namespace ValvoVex.DataBase {
                 using (SQLiteCommand command = new SQLiteCommand(statement, connection)) {
                     try {
                         var val = command.ExecuteScalar();
-                        return val == null ? -1 : Int32.Parse(val.ToString());
+                        return val == null || val == DBNull.Value ? -1 : Int32.Parse(val.ToString());
                     } finally {
                         Thread.CurrentThread.CurrentCulture = oldCulture;
                         connection.Close();
                     }
                 }
             } catch (Exception e) {
+                Thread.CurrentThread.CurrentCulture = oldCulture;
                 ScalarError = true;
                 LogException(e);
             }
@@ -420,6 +426,7 @@ namespace ValvoVex.DataBase {
                     }
                 }
             } catch (Exception e) {
+                Thread.CurrentThread.CurrentCulture = oldCulture;
                 ScalarError = true;
                 LogException(e);
             }
@@ -665,7 +672,7 @@ namespace ValvoVex.DataBase {
                             xmlWriter.WriteStartElement("ttSQLiteTableRow");
 
                             foreach (string c in reader.GetValues()) {
-                                xmlWriter.WriteStartElement(c);
+                                xmlWriter.WriteStartElement(XmlConvert.EncodeLocalName(c));
                                 xmlWriter.WriteString(reader[c].ToString());
                                 xmlWriter.WriteEndElement();
                             }

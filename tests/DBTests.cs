@@ -76,6 +76,7 @@ namespace ValvoVex.DataBase.Tests {
             Assert.Equal(2, db.ExecuteScalarInt("id", "t WHERE name = 'b'"));
             Assert.Equal("", db.ExecuteScalarString("name", "t WHERE id = 9"));
             Assert.Equal(-1, db.ExecuteScalarInt("id", "t WHERE id = 9"));
+            Assert.Equal(-1, db.ExecuteScalarInt("max(id)", "t WHERE id = 9"));
             Assert.False(db.ScalarError);
 
             Assert.ThrowsAny<Exception>(() => db.ExecuteScalarInt("nope", "t"));
@@ -113,6 +114,7 @@ namespace ValvoVex.DataBase.Tests {
             Assert.ThrowsAny<Exception>(() => new DB(dir, File1, false, false, false, "wrong").ExecuteReader("name", "t"));
 
             Assert.Equal(2, db.ChangePwd(DbPath, "secret"));
+            Assert.Equal("{\"a\",\"b\"}", db.ExecuteReader("name", "t"));
             Assert.Equal("{\"a\",\"b\"}", new DB(dir, File1, false, false).ExecuteReader("name", "t"));
         }
 
@@ -129,7 +131,7 @@ namespace ValvoVex.DataBase.Tests {
             string text = File.ReadAllText(log);
             Assert.Contains("CREATE TABLE IF NOT EXISTS " + table + " (id INTEGER);", text);
             Assert.Contains("INSERT INTO " + table + " VALUES (1, 2)", text);
-            Assert.Contains("SQLiteException: ", text);
+            Assert.Contains("<ERROR>SQLiteException: ", text);
             Assert.Contains("error " + table, text);
             Assert.Contains("callback " + table, text);
         }
