@@ -563,7 +563,7 @@ namespace ValvoVex.DataBase {
             bool first = true;
             var result = new StringBuilder();
 
-            using (SQLiteDataReader re = reader) {
+            using (reader) {
                 while (reader.Read()) {
                     if (!first) result.Append(delim); else first = false;
 
@@ -583,7 +583,7 @@ namespace ValvoVex.DataBase {
         private ArrayList getColumnRowListValue(SQLiteDataReader reader) {
             var result = new ArrayList();
 
-            using (SQLiteDataReader re = reader) {
+            using (reader) {
                 while (reader.Read()) {
                     var cols = new List<object>();
                     foreach (string c in reader.GetValues()) {
@@ -600,7 +600,7 @@ namespace ValvoVex.DataBase {
         private Array getColumnRowObjectValue(SQLiteDataReader reader) {
             var result = new ArrayList();
 
-            using (SQLiteDataReader re = reader) {
+            using (reader) {
                 while (reader.Read()) {
                     var cols = new ArrayList();
                     foreach (string c in reader.GetValues()) {
@@ -620,15 +620,14 @@ namespace ValvoVex.DataBase {
             var result = new StringBuilder();
             bool first = true;
 
-            using (SQLiteDataReader re = reader) {
+            using (reader) {
                 result.Append ("{");
                 while (reader.Read()) {
                     if (!first) result.Append (","); else first = false;
 
                     bool fRow = true;
                     var cols = reader.GetValues();
-                    int count = cols.Count;
-                    if (count > 1) result.Append ("{");
+                    if (cols.Count > 1) result.Append ("{");
                     foreach (string c in cols) {
                         if (!fRow) result.Append (","); else fRow = false;
                         result.Append(getReturnValue(reader[c]));
@@ -663,7 +662,7 @@ namespace ValvoVex.DataBase {
                 settings.Encoding = new UTF8Encoding(false);
 
                 using (XmlWriter xmlWriter = XmlWriter.Create(ms, settings)) {
-                    using (SQLiteDataReader re = reader) {
+                    using (reader) {
                         xmlWriter.WriteStartDocument(true);
                         xmlWriter.WriteStartElement("ttSQLiteTable");
                         xmlWriter.WriteAttributeString("xmlns", "xsi", null, "http://www.w3.org/2001/XMLSchema-instance");
@@ -722,7 +721,7 @@ namespace ValvoVex.DataBase {
                 string path = dir + fileName;
                 bool exists = File.Exists(path);
 
-                if (bnew && exists != false)
+                if (bnew && exists)
                     File.Delete(path);
                 else
                     if (!bnew && !exists)
@@ -764,7 +763,7 @@ namespace ValvoVex.DataBase {
         }
 
         public Func<string, int> GetCallback() {
-            return new Func<string, int>(OnError);
+            return OnError;
         }
     }
 }
